@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZalmeVex
+{
+    public partial class App : Application
+    {
+    }
+}
