@@ -1050,9 +1050,16 @@ namespace ZalmeVex
                 return;
             }
 
-            _vaultService.ExportBackup(dialog.FileName, passphrase, _accounts.Select(a => a.ToAccount()).ToList());
-            BackupPassphrase.Password = string.Empty;
-            SetSettingsMessage("Backup exported.", false);
+            try
+            {
+                _vaultService.ExportBackup(dialog.FileName, passphrase, _accounts.Select(a => a.ToAccount()).ToList());
+                BackupPassphrase.Password = string.Empty;
+                SetSettingsMessage("Backup exported.", false);
+            }
+            catch (Exception ex)
+            {
+                SetSettingsMessage(ex.Message, true);
+            }
         }
 
         private void ImportBackup()
@@ -1081,12 +1088,19 @@ namespace ZalmeVex
                 return;
             }
 
-            var imported = _vaultService.ImportBackup(dialog.FileName, passphrase);
-            LoadAccounts(imported);
-            PersistAccounts();
-            ImportBackupPassphrase.Password = string.Empty;
+            try
+            {
+                var imported = _vaultService.ImportBackup(dialog.FileName, passphrase);
+                LoadAccounts(imported);
+                PersistAccounts();
+                ImportBackupPassphrase.Password = string.Empty;
 
-            SetSettingsMessage("Backup imported.", false);
+                SetSettingsMessage("Backup imported.", false);
+            }
+            catch (Exception ex)
+            {
+                SetSettingsMessage(ex.Message, true);
+            }
         }
 
         private void ClearSettingsInputs()
