@@ -1459,7 +1459,7 @@ namespace ZalmeVex
             sb.AppendLine($"Master key: 32 bytes, DPAPI-bound (CurrentUser)");
             sb.AppendLine($"Passphrase KDF: PBKDF2-HMAC-SHA256 ({iterations:N0} iterations)");
             sb.AppendLine($"Auto-lock: {FormatDuration(autoLock)}");
-            sb.AppendLine($"Failed-attempt wipe: 25 attempts");
+            sb.AppendLine($"Failed-attempt wipe: {MaxFailedAttempts} attempts");
             sb.AppendLine($"Network: Offline-only, no telemetry");
             var hash = ComputeAppHash();
             if (!string.IsNullOrWhiteSpace(hash))
